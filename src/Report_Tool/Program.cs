@@ -57,7 +57,7 @@ namespace Report_Tool
         /// A new options instance is built on each access. String enums make the saved JSON
         /// readable and reloadable with these same options.
         /// </summary>
-        private static JsonSerializerOptions s_jsonOptions
+        internal static JsonSerializerOptions s_jsonOptions
         {
             get
             {
@@ -81,7 +81,7 @@ namespace Report_Tool
         [STAThread]
         private static void Main(string[] args)
         {
-            Console.InputEncoding = Encoding.Unicode;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) Console.InputEncoding = Encoding.Unicode;
             Console.OutputEncoding = Encoding.UTF8;
             Console.Write(Resources.start);
 
@@ -110,9 +110,7 @@ namespace Report_Tool
                 try
                 {
                     string content = File.ReadAllText(s_projPath + "\\settings.json");
-                    // Deserialized without s_jsonOptions, so a settings file that stores Language
-                    // as a string, as SaveSettingsToJson writes it, fails to load here.
-                    s_setting = JsonSerializer.Deserialize<ToolSetting>(content);
+                    s_setting = JsonSerializer.Deserialize<ToolSetting>(content, s_jsonOptions);
                 }
                 catch (Exception e)
                 {
@@ -281,8 +279,7 @@ namespace Report_Tool
         {
             Console.Write(Resources.settings);
             int input;
-            // Allows only 1 to 5, so case 6 (discard) in ChangeSettings can never be chosen.
-            while (!int.TryParse(Console.ReadLine(), out input) || input < 1 || input > 5)
+            while (!int.TryParse(Console.ReadLine(), out input) || input < 1 || input > 6)
             {
                 Console.WriteLine(Resources.InvalidInput);
                 Console.Write(Resources.settings);
@@ -351,7 +348,7 @@ namespace Report_Tool
             Console.WriteLine($"\r\n{Resources.CurrentConcurrent} {s_setting.MaximumConcurrentTasks}");
             Console.WriteLine(Resources.NewConcurrent);
             int input;
-            // Zero is accepted here, though the timeout estimate divides by this value.
+            // Zero is accepted here: like 1, it makes the handler send one request at a time.
             while (!int.TryParse(Console.ReadLine(), out input) || input < 0)
             {
                 Console.WriteLine(Resources.ErrorSpeed);
@@ -544,7 +541,7 @@ namespace Report_Tool
 
             // The first page is already in handler.Response from GoToReportPage. Only pages 2
             // through maxPage are fetched here.
-            s_transferReports.AddRange(ReportUtility.GetTransferReports(handler.Response));
+            s_transferReports = ReportUtility.GetTransferReports(handler.Response);
             int maxPage = ReportUtility.GetMaxNumPage(handler.Response);
             if (maxPage > 1)
             {
@@ -571,7 +568,7 @@ namespace Report_Tool
             // and Escape cancels the handler's token so that running requests stop.
             var cancel = Task.Run(() =>
             {
-                while (Console.ReadKey().Key != ConsoleKey.Escape)
+                while (WaitForKey(cancelTheCancel.Token).Key != ConsoleKey.Escape)
                 {
                     Console.WriteLine(Resources.Cancel);
                 }
@@ -650,8 +647,8 @@ namespace Report_Tool
             {
                 var sync = Task.Run(() =>
                 {
-                    // Starts at 1 so the progress message shows a one-based count. This means the
-                    // final CountResponse line reports one more than the number actually fetched.
+                    // Starts at 1 so the progress message shows a one-based count. The final
+                    // CountResponse line takes that one off to report the number fetched.
                     int done = 1;
                     int total = s_transferReports.Count();
                     var failed = new List<string>();
@@ -683,7 +680,7 @@ namespace Report_Tool
                         }
                     }
                     sw.Stop();
-                    Console.WriteLine(string.Format(Resources.CountResponse, done, sw.ElapsedMilliseconds / 1000f));
+                    Console.WriteLine(string.Format(Resources.CountResponse, done - 1, sw.ElapsedMilliseconds / 1000f));
                     if (failed.Count() > 0)
                     {
                         Console.WriteLine(string.Format(Resources.CountFailed, failed.Count(), total));
@@ -727,7 +724,7 @@ namespace Report_Tool
             var taskDict = new Dictionary<string, Task<string>>();
             var responses = new Dictionary<string, string>();
 
-            s_troopReports.AddRange(ReportUtility.GetScoutReports(handler.Response));
+            s_troopReports = ReportUtility.GetScoutReports(handler.Response);
             int maxPage = ReportUtility.GetMaxNumPage(handler.Response);
             if (maxPage > 1)
             {
@@ -748,7 +745,7 @@ namespace Report_Tool
             var cancelTheCancel = new CancellationTokenSource();
             var cancel = Task.Run(() =>
             {
-                while (Console.ReadKey().Key != ConsoleKey.Escape)
+                while (WaitForKey(cancelTheCancel.Token).Key != ConsoleKey.Escape)
                 {
                     Console.WriteLine(Resources.Cancel);
                 }
@@ -846,7 +843,7 @@ namespace Report_Tool
                         }
                     }
                     sw.Stop();
-                    Console.WriteLine(string.Format(Resources.CountResponse, done, sw.ElapsedMilliseconds / 1000f));
+                    Console.WriteLine(string.Format(Resources.CountResponse, done - 1, sw.ElapsedMilliseconds / 1000f));
                     if (failed.Count() > 0)
                     {
                         Console.WriteLine(string.Format(Resources.CountFailed, failed.Count(), total));
@@ -937,8 +934,9 @@ namespace Report_Tool
             try
             {
                 // Checks for an installed Excel COM registration. Without it, export is skipped
-                // with a message and the process does not end.
-                if (Type.GetTypeFromProgID("Excel.Application") == null)
+                // with a message and the process does not end. Mono has no COM: its
+                // CreateObject starts the Excel stand-in compiled into the program.
+                if (Type.GetType("Mono.Runtime") == null && Type.GetTypeFromProgID("Excel.Application") == null)
                 {
                     Console.WriteLine(Resources.ErrorExcelMissing);
                     return;
@@ -985,6 +983,20 @@ namespace Report_Tool
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// Waits for a key without blocking on the console, so that the Escape watcher ends once
+        /// fetching is over and the menu gets the keys again.
+        /// </summary>
+        private static ConsoleKeyInfo WaitForKey(CancellationToken token)
+        {
+            while (!Console.KeyAvailable)
+            {
+                token.ThrowIfCancellationRequested();
+                Thread.Sleep(100);
+            }
+            return Console.ReadKey();
         }
 
         private static void HandleError(string opDescription, Exception e)

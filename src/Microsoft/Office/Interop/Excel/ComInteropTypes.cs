@@ -87,4 +87,97 @@ namespace Microsoft.Office.Interop.Excel
 			set;
 		}
 	}
+
+	[ComImport]
+	[TypeIdentifier]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[Guid("000208D5-0000-0000-C000-000000000046")]
+	public interface _Application
+	{
+		[DispId(572)]
+		Workbooks Workbooks
+		{
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(572)]
+			[return: MarshalAs(UnmanagedType.Interface)]
+			get;
+		}
+
+		[DispId(343)]
+		bool DisplayAlerts
+		{
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(343)]
+			get;
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(343)]
+			[param: In]
+			set;
+		}
+
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		[DispId(302)]
+		void Quit();
+	}
+
+	/// <summary>
+	/// Declared under the workbook's interface ID, _Workbook, and dispatch-only like Range.
+	/// </summary>
+	[ComImport]
+	[TypeIdentifier]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[Guid("000208DA-0000-0000-C000-000000000046")]
+	public interface Workbook
+	{
+		[DispId(307)]
+		object ActiveSheet
+		{
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(307)]
+			[return: MarshalAs(UnmanagedType.IDispatch)]
+			get;
+		}
+
+		[DispId(1820)]
+		WebOptions WebOptions
+		{
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(1820)]
+			[return: MarshalAs(UnmanagedType.Interface)]
+			get;
+		}
+
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		[DispId(1925)]
+		void SaveAs([Optional][In][MarshalAs(UnmanagedType.Struct)] object Filename);
+
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		[DispId(277)]
+		void Close();
+	}
+
+	[ComImport]
+	[TypeIdentifier]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[Guid("000208D8-0000-0000-C000-000000000046")]
+	public interface _Worksheet
+	{
+		[DispId(238)]
+		Range Cells
+		{
+			[MethodImpl(MethodImplOptions.InternalCall)]
+			[DispId(238)]
+			[return: MarshalAs(UnmanagedType.Interface)]
+			get;
+		}
+	}
+}
+
+namespace Microsoft.Office.Core
+{
+	[TypeIdentifier("2DF8D04C-5BFA-101B-BDE5-00AA0044DE52", "Microsoft.Office.Core.MsoEncoding")]
+	public enum MsoEncoding
+	{
+		msoEncodingUTF8 = 65001
+	}
 }
