@@ -12,7 +12,8 @@ namespace Report_Tool
     /// <summary>
     /// One session with the game server: the login's cookie goes with every later request. At most
     /// MaximumConcurrentTasks requests are sent at once, and all of them stop when TokenSource is
-    /// cancelled.
+    /// cancelled. Its awaits do not come back to the caller's context: after the file dialog of
+    /// menus 5 and 6 the main thread has a Windows Forms context, and it waits for the requests.
     /// </summary>
     public class RequestHandler
     {
@@ -66,7 +67,7 @@ namespace Report_Tool
         /// </summary>
         public async Task<string> GetPageAsync(string path, RequestOptions options)
         {
-            return (await SendAsync(new HttpRequestMessage(HttpMethod.Get, _serverURL + path), options)).Body;
+            return (await SendAsync(new HttpRequestMessage(HttpMethod.Get, _serverURL + path), options).ConfigureAwait(false)).Body;
         }
 
         private void Send(HttpRequestMessage request, RequestOptions options)
@@ -80,15 +81,15 @@ namespace Report_Tool
             request.Headers.ConnectionClose = options != RequestOptions.KEEP_ALIVE;
             try
             {
-                await _slots.WaitAsync(TokenSource.Token);
+                await _slots.WaitAsync(TokenSource.Token).ConfigureAwait(false);
                 try
                 {
                     Console.WriteLine(string.Format(Resources.SendingRequest, url));
-                    using (HttpResponseMessage response = await _client.SendAsync(request, TokenSource.Token))
+                    using (HttpResponseMessage response = await _client.SendAsync(request, TokenSource.Token).ConfigureAwait(false))
                     {
                         Console.WriteLine(string.Format(Resources.ReceiveResponse, url, (int)response.StatusCode));
                         response.EnsureSuccessStatusCode();
-                        string body = await response.Content.ReadAsStringAsync();
+                        string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         if (string.IsNullOrEmpty(body))
                         {
                             throw new InvalidDataException(string.Format(Resources.ErrorResponseNull, url));
