@@ -123,12 +123,11 @@ namespace Report_Tool
                 SaveSettingsToJson();
             }
 
-            // The handler is created once with the loaded URL and settings. Account or settings
-            // changes made later in this session do not reach it.
-            RequestHandler handler = new RequestHandler(s_tr.ServerURL, s_setting);
-
             while (true)
             {
+                // A new handler for each operation takes the URL and settings as they are now,
+                // after any change in menus 3 and 4, and a token that no earlier Escape cancelled.
+                RequestHandler handler = new RequestHandler(s_tr.ServerURL, s_setting);
                 int op = PromptGetOperation();
 
                 switch (op)
@@ -213,14 +212,12 @@ namespace Report_Tool
                     }
                     case 5:
                     {
-                        PromptGetJson(true);
-                        ExportToExcel(true);
+                        if (PromptGetJson(true)) ExportToExcel(true);
                         break;
                     }
                     case 6:
                     {
-                        PromptGetJson(false);
-                        ExportToExcel(false);
+                        if (PromptGetJson(false)) ExportToExcel(false);
                         break;
                     }
                     default:
@@ -520,8 +517,8 @@ namespace Report_Tool
         {
             handler.GETRequest("", RequestHandler.RequestOptions.KEEP_ALIVE);
             handler.POSTRequest("/login.php", RequestUtility.GetLoginFormData(s_tr.UserName, s_tr.Password), RequestHandler.RequestOptions.KEEP_ALIVE);
-            // A failed login leaves the handler on the login page. In that case no report page is
-            // requested, so the caller goes on parsing the login page's response.
+            // A failed login leaves the handler on the login page. In that case the reason is
+            // printed and the program ends after a key, before any report page is requested.
             if (handler.LastURL == s_tr.ServerURL + "/login.php")
             {
                 Console.WriteLine(Resources.ErrorLogin);
@@ -530,6 +527,8 @@ namespace Report_Tool
                 Console.WriteLine(Resources.CheckPw);
                 Console.WriteLine(Resources.ContactDev);
                 Console.WriteLine(Resources.ExitAnyKey);
+                Console.ReadKey();
+                Environment.Exit(-1);
             }
             else handler.GETRequest("/report/" + reportSubPage, RequestHandler.RequestOptions.KEEP_ALIVE);
         }
@@ -612,10 +611,12 @@ namespace Report_Tool
                     }
                 });
                 // Returns when either all downloads finish or the user cancels, whichever comes
-                // first. Tasks still running are then reported as incomplete below.
+                // first. After a cancel it also waits for the stopped requests to end, so that
+                // taskDict is read only once main no longer writes to it.
                 await Task.WhenAny(main, cancel);
+                await Task.WhenAny(main);
 
-                HandleAbort(cancel, cancelTheCancel, aborted);
+                HandleAbort(cancel, cancelTheCancel, aborted, "/report/other");
 
                 foreach (KeyValuePair<string, Task<string>> task in taskDict)
                 {
@@ -656,6 +657,8 @@ namespace Report_Tool
                     sw.Start();
                     foreach (string url in s_transferReports.Select(r => r.URL))
                     {
+                        // After Escape no further report is requested, and the task ends.
+                        handler.TokenSource.Token.ThrowIfCancellationRequested();
                         try
                         {
                             handler.GETRequest("/report/other" + url, RequestHandler.RequestOptions.KEEP_ALIVE);
@@ -692,9 +695,12 @@ namespace Report_Tool
                         Console.WriteLine();
                     }
                 }, handler.TokenSource.Token);
+                // After a cancel, waits for the request under way to end before aborted and
+                // responses are read.
                 await Task.WhenAny(sync, cancel);
+                await Task.WhenAny(sync);
 
-                HandleAbort(cancel, cancelTheCancel, aborted);
+                HandleAbort(cancel, cancelTheCancel, aborted, "/report/other");
             }
 
             foreach (KeyValuePair<string, string> res in responses)
@@ -787,8 +793,9 @@ namespace Report_Tool
                     }
                 });
                 await Task.WhenAny(main, cancel);
+                await Task.WhenAny(main);
 
-                HandleAbort(cancel, cancelTheCancel, aborted);
+                HandleAbort(cancel, cancelTheCancel, aborted, "/report/scouting");
 
                 foreach (KeyValuePair<string, Task<string>> task in taskDict)
                 {
@@ -824,9 +831,10 @@ namespace Report_Tool
                     sw.Start();
                     foreach (string url in s_troopReports.Select(r => r.URL))
                     {
+                        handler.TokenSource.Token.ThrowIfCancellationRequested();
                         try
                         {
-                            handler.GETRequest("/report/other" + url, RequestHandler.RequestOptions.KEEP_ALIVE);
+                            handler.GETRequest("/report/scouting" + url, RequestHandler.RequestOptions.KEEP_ALIVE);
                             responses.Add(url, handler.Response);
                             Console.WriteLine(Resources.CountFetched, done++, total);
                             Task.Delay((int)(new Random(done).NextDouble() * s_setting.RandomDelayUpperBound * 1000)).Wait();
@@ -849,14 +857,15 @@ namespace Report_Tool
                         Console.WriteLine(string.Format(Resources.CountFailed, failed.Count(), total));
                         foreach (string url in failed)
                         {
-                            Console.WriteLine(Resources.URL + " " + s_tr.ServerURL + "/report/other" + url);
+                            Console.WriteLine(Resources.URL + " " + s_tr.ServerURL + "/report/scouting" + url);
                         }
                         Console.WriteLine();
                     }
                 }, handler.TokenSource.Token);
                 await Task.WhenAny(sync, cancel);
+                await Task.WhenAny(sync);
 
-                HandleAbort(cancel, cancelTheCancel, aborted);
+                HandleAbort(cancel, cancelTheCancel, aborted, "/report/scouting");
             }
 
             foreach (KeyValuePair<string, string> res in responses)
@@ -876,7 +885,10 @@ namespace Report_Tool
             }
         }
 
-        private static void PromptGetJson(bool transfer)
+        /// <summary>
+        /// Returns true once a file is picked and loaded, so that only loaded reports are exported.
+        /// </summary>
+        private static bool PromptGetJson(bool transfer)
         {
             var openFileDialog = new OpenFileDialog()
             {
@@ -924,9 +936,11 @@ namespace Report_Tool
                 catch
                 {
                     Console.WriteLine(Resources.ErrorLoadJson);
-                    return;
+                    return false;
                 }
+                return true;
             }
+            return false;
         }
 
         private static void ExportToExcel(bool transfer)
@@ -961,7 +975,7 @@ namespace Report_Tool
             }
         }
 
-        private static void HandleAbort(Task cancel, CancellationTokenSource cancelTheCancel, List<string> abortedURL)
+        private static void HandleAbort(Task cancel, CancellationTokenSource cancelTheCancel, List<string> abortedURL, string reportPage)
         {
             if (cancel.IsCompleted)
             {
@@ -969,7 +983,7 @@ namespace Report_Tool
                 Console.WriteLine(Resources.NotFetched);
                 foreach (string url in abortedURL)
                 {
-                    Console.WriteLine(Resources.URL + " " + s_tr.ServerURL + "/report/other" + url);
+                    Console.WriteLine(Resources.URL + " " + s_tr.ServerURL + reportPage + url);
                 }
                 Console.WriteLine();
             }

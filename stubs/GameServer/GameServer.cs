@@ -145,7 +145,7 @@ namespace GameServer
             }
             else if ((path == "/report/other" || path == "/report/scouting") && id != null)
             {
-                ReportData report = Data.Transfers.Concat(Data.Scouts).FirstOrDefault(r => r.Id.ToString() == id);
+                ReportData report = (path == "/report/other" ? Data.Transfers : Data.Scouts).FirstOrDefault(r => r.Id.ToString() == id);
                 Write(context, report == null ? 404 : 200, report == null ? Page("Report", "No such report.") : ReportPage(report));
             }
             else if (path == "/report/other" || path == "/report/scouting")

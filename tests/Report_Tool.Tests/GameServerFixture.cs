@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Report_Tool.Tests
 {
@@ -38,9 +41,9 @@ namespace Report_Tool.Tests
 
         /// <summary>
         /// Runs Report_Tool.exe under mono in folder with input as its typed answers, and returns
-        /// what it printed. Fails when it has not ended within the time limit.
+        /// what it printed. Fails when it has not ended with exitCode within the time limit.
         /// </summary>
-        public static string RunProgram(string folder, string input)
+        public static string RunProgram(string folder, string input, int exitCode = 0)
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report_Tool.exe") + "\"")
             {
@@ -60,9 +63,65 @@ namespace Report_Tool.Tests
                     process.Kill();
                     throw new TimeoutException("Report_Tool did not end: " + output.Result);
                 }
-                Xunit.Assert.Equal(0, process.ExitCode);
+                Xunit.Assert.Equal(exitCode, process.ExitCode);
                 return output.Result;
             }
+        }
+
+        /// <summary>
+        /// Runs Report_Tool.exe on a terminal (through script), where keys such as Escape reach it
+        /// while it fetches. Each answer's keys are typed once the output shows its text after
+        /// the previous answer's. Returns what it printed.
+        /// </summary>
+        public static string RunInTerminal(string folder, params (string after, string keys)[] answers)
+        {
+            var info = new ProcessStartInfo("script", "-qefc \"mono '" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report_Tool.exe") + "'\" /dev/null")
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["TERM"] = "xterm";
+            using (Process process = Process.Start(info))
+            {
+                var output = new StringBuilder();
+                Task reader = Task.Run(() =>
+                {
+                    int c;
+                    while ((c = process.StandardOutput.Read()) >= 0)
+                    {
+                        lock (output) output.Append((char)c);
+                    }
+                });
+                int seen = 0;
+                foreach ((string after, string keys) in answers)
+                {
+                    var waited = Stopwatch.StartNew();
+                    int found;
+                    while ((found = Read(output).IndexOf(after, seen)) < 0)
+                    {
+                        if (waited.Elapsed.TotalSeconds > 60)
+                        {
+                            process.Kill();
+                            throw new TimeoutException("Report_Tool did not print " + after + ": " + Read(output));
+                        }
+                        Thread.Sleep(50);
+                    }
+                    seen = found + after.Length;
+                    process.StandardInput.Write(keys);
+                    process.StandardInput.Flush();
+                }
+                Xunit.Assert.True(process.WaitForExit(60000), "Report_Tool did not end: " + Read(output));
+                reader.Wait();
+                return Read(output);
+            }
+        }
+
+        private static string Read(StringBuilder output)
+        {
+            lock (output) return output.ToString();
         }
     }
 }

@@ -23,11 +23,11 @@ namespace Report_Tool.Tests
             _fixture = fixture;
         }
 
-        private static string NewAccountFolder(string url, string password, int concurrentTasks)
+        private static string NewAccountFolder(string url, string password, int concurrentTasks, int delay = 0)
         {
             string folder = GameServerFixture.NewFolder();
             File.WriteAllText(Path.Combine(folder, "info.json"), $"{{\"ServerURL\": \"{url}\", \"UserName\": \"Aldric\", \"Password\": \"{password}\"}}");
-            File.WriteAllText(Path.Combine(folder, "settings.json"), $"{{\"Language\": \"English\", \"MaximumConcurrentTasks\": {concurrentTasks}, \"TaskTimeout\": 10, \"RandomDelayUpperBound\": 0}}");
+            File.WriteAllText(Path.Combine(folder, "settings.json"), $"{{\"Language\": \"English\", \"MaximumConcurrentTasks\": {concurrentTasks}, \"TaskTimeout\": 10, \"RandomDelayUpperBound\": {delay}}}");
             return folder;
         }
 
@@ -74,25 +74,29 @@ namespace Report_Tool.Tests
         }
 
         [Fact]
-        public void ChangeSettingsSavesOnSaveAndDiscardsOn6()
+        public void ChangeSettingsSavesOnSaveDiscardsOn6AndReachesTheNextFetch()
         {
             string folder = NewAccountFolder(_fixture.Server.URL, "secret", 1);
-            GameServerFixture.RunProgram(folder, "4\n2\n30\n5\n4\n1\n8\n6\nY\n7\n");
+            string output = GameServerFixture.RunProgram(folder, "4\n1\n4\n5\n4\n2\n30\n6\nY\n1\n7\n");
 
             var setting = ReadJson<ToolSetting>(folder, "settings.json");
-            Assert.Equal((1, 30, 0), (setting.MaximumConcurrentTasks, setting.TaskTimeout, setting.RandomDelayUpperBound));
+            Assert.Equal((4, 10, 0), (setting.MaximumConcurrentTasks, setting.TaskTimeout, setting.RandomDelayUpperBound));
+            // Four concurrent requests: the fetch does not go one at a time with a progress count.
+            Assert.Contains(CountResponse(7), output);
+            Assert.DoesNotContain(string.Format(Resources.CountFetched, 1, 7), output);
         }
 
         [Fact]
-        public void WrongPasswordPrintsTheLoginPagesError()
+        public void WrongPasswordPrintsTheLoginPagesErrorAndEndsWithoutExport()
         {
             string folder = NewAccountFolder(_fixture.Server.URL, "wrong", 1);
-            string output = GameServerFixture.RunProgram(folder, "1\n7\n");
+            string output = GameServerFixture.RunProgram(folder, "1\n7\n", 255);
 
             Assert.Contains(Resources.ErrorLogin, output);
             Assert.Contains(Resources.LoginPageError + " The password is wrong.", output);
             Assert.Contains(Resources.CurrentName + " Aldric", output);
-            Assert.Contains(Resources.CheckPw, output);
+            Assert.EndsWith(Resources.CheckPw + "\n" + Resources.ContactDev + "\n" + Resources.ExitAnyKey + "\n", output);
+            Assert.False(Directory.Exists(Path.Combine(folder, "reports")));
         }
 
         [Theory]
@@ -139,6 +143,24 @@ namespace Report_Tool.Tests
                 }
                 AssertExcelRows(folder, "Aldric scout_reports *.xlsx", "URL\tTime\tAttacker\t", reports);
             }
+        }
+
+        /// <summary>
+        /// Escape during a one-at-a-time fetch: the report under way is finished, no other is
+        /// requested, and the list of those not fetched holds the rest at their scout page.
+        /// </summary>
+        [Fact]
+        public void EscapeStopsAScoutFetchAndListsTheReportsNotFetched()
+        {
+            string folder = NewAccountFolder(_fixture.Server.URL, "secret", 1, 3);
+            string choose = Resources.operations.Split('\n').Last();
+            string output = GameServerFixture.RunInTerminal(folder, (choose, "2\r"), (string.Format(Resources.CountFetched, 1, 6), "\u001b"), (choose, "7\r"));
+
+            string notFetched = output.Substring(output.IndexOf(Resources.NotFetched));
+            Assert.Equal(new[] { "?id=202", "?id=203", "?id=204", "?id=205", "?id=206" },
+                notFetched.Split('\n').Where(l => l.StartsWith(Resources.URL)).Select(l => l.Trim().Replace(Resources.URL + " " + _fixture.Server.URL + "/report/scouting", "")));
+            Assert.DoesNotContain(string.Format(Resources.ErrorOperationAborted, ""), output);
+            Assert.Single(ReadJson<List<TroopReport>>(folder, LastFile(folder, "Aldric scout_reports *.json")), r => r.Attacker != null);
         }
 
         private static string LastFile(string folder, string pattern)
