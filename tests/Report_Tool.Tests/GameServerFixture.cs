@@ -45,15 +45,7 @@ namespace Report_Tool.Tests
         /// </summary>
         public static string RunProgram(string folder, string input, int exitCode = 0)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report_Tool.exe") + "\"")
-            {
-                WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process process = Process.Start(info))
+            using (Process process = Start(folder, false))
             {
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
@@ -75,16 +67,7 @@ namespace Report_Tool.Tests
         /// </summary>
         public static string RunInTerminal(string folder, params (string after, string keys)[] answers)
         {
-            var info = new ProcessStartInfo("script", "-qefc \"mono '" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report_Tool.exe") + "'\" /dev/null")
-            {
-                WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["TERM"] = "xterm";
-            using (Process process = Process.Start(info))
+            using (Process process = Start(folder, true))
             {
                 var output = new StringBuilder();
                 Task reader = Task.Run(() =>
@@ -117,6 +100,19 @@ namespace Report_Tool.Tests
                 reader.Wait();
                 return Read(output);
             }
+        }
+
+        private static Process Start(string folder, bool onTerminal)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report_Tool.exe");
+            var info = onTerminal ? new ProcessStartInfo("script", "-qefc \"mono '" + exe + "'\" /dev/null") : new ProcessStartInfo("mono", "\"" + exe + "\"");
+            info.WorkingDirectory = folder;
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["TERM"] = "xterm";
+            return Process.Start(info);
         }
 
         private static string Read(StringBuilder output)
