@@ -91,7 +91,7 @@ namespace Report_Tool
                 {
                     // The file is deserialized without s_jsonOptions, so enums must be numeric
                     // there while files written by this tool store them as strings.
-                    string content = File.ReadAllText(s_projPath + "\\info.json");
+                    string content = File.ReadAllText(s_infoPath);
                     s_tr = JsonSerializer.Deserialize<TrProfileArgs>(content);
                 }
                 catch (Exception e)
@@ -109,7 +109,7 @@ namespace Report_Tool
             {
                 try
                 {
-                    string content = File.ReadAllText(s_projPath + "\\settings.json");
+                    string content = File.ReadAllText(s_settingPath);
                     s_setting = JsonSerializer.Deserialize<ToolSetting>(content, s_jsonOptions);
                 }
                 catch (Exception e)
@@ -234,7 +234,7 @@ namespace Report_Tool
             s_tr.UserName = PromptGetUserName();
             Console.WriteLine("\r\n" + Resources.NewPw);
             s_tr.Password = Console.ReadLine();
-            File.WriteAllText(s_projPath + "\\info.json", JsonSerializer.Serialize(s_tr, s_jsonOptions));
+            File.WriteAllText(s_infoPath, JsonSerializer.Serialize(s_tr, s_jsonOptions));
         }
 
         private static void SaveSettingsToJson()
@@ -243,7 +243,7 @@ namespace Report_Tool
             s_setting.TaskTimeout = PromptGetTimeout();
             s_setting.RandomDelayUpperBound = PromptGetDelay();
             s_setting.Language = PromptGetLanguage();
-            File.WriteAllText(s_projPath + "\\settings.json", JsonSerializer.Serialize(s_setting, s_jsonOptions));
+            File.WriteAllText(s_settingPath, JsonSerializer.Serialize(s_setting, s_jsonOptions));
         }
 
         private static void CreateFolderIfNotExist()
@@ -321,7 +321,7 @@ namespace Report_Tool
                         s_setting.MaximumConcurrentTasks = speed;
                         s_setting.TaskTimeout = timeout;
                         s_setting.RandomDelayUpperBound = delay;
-                        File.WriteAllText(s_projPath + "\\settings.json", JsonSerializer.Serialize(s_setting, s_jsonOptions));
+                        File.WriteAllText(s_settingPath, JsonSerializer.Serialize(s_setting, s_jsonOptions));
                         Console.WriteLine(Resources.SaveSuccess);
                         return;
                     }
@@ -452,7 +452,7 @@ namespace Report_Tool
                             s_tr.ServerURL = url;
                             s_tr.UserName = name;
                             s_tr.Password = password;
-                            File.WriteAllText(s_projPath + "\\info.json", JsonSerializer.Serialize(s_tr, s_jsonOptions));
+                            File.WriteAllText(s_infoPath, JsonSerializer.Serialize(s_tr, s_jsonOptions));
                             Console.WriteLine(Resources.SaveSuccess);
                             return;
                         }
