@@ -715,7 +715,7 @@ namespace Report_Tool
                 // to TransferReport instances.
                 Report r = s_transferReports.Find((ff) => ff.URL == res.Key);
                 r.CreatedOn = ReportUtility.GetReportTime(res);
-                r.ResourcesInvolved = ReportUtility.GetResourcesInvovled(res);
+                r.ResourcesInvolved = ReportUtility.GetResourcesInvolved(res);
                 TransferReport report = r as TransferReport;
                 if (report != null)
                 {

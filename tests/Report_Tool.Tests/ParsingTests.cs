@@ -41,7 +41,7 @@ namespace Report_Tool.Tests
                 ReportUtility.SetReportVillages(res, from, to);
                 ReportUtility.SetReportAlliances(res, from, to);
                 report.CreatedOn = ReportUtility.GetReportTime(res);
-                report.ResourcesInvolved = ReportUtility.GetResourcesInvovled(res);
+                report.ResourcesInvolved = ReportUtility.GetResourcesInvolved(res);
             });
 
             Assert.Equal(("Dagny", null, "Frost Hollow"), (from.PlayerName, from.Alliance, from.Village));
