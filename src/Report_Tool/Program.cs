@@ -138,8 +138,7 @@ namespace Report_Tool
                         GoToReportPage(handler, "other?opt=" + s_transferOpt);
                         try
                         {
-                            Task task1 = Task.Run(() => ProcessTransferReports(handler));
-                            Task.WaitAll(task1);
+                            Task.WaitAll(Task.Run(() => ProcessTransferReports(handler)));
                         }
                         catch (Exception e)
                         {
@@ -169,8 +168,7 @@ namespace Report_Tool
                         GoToReportPage(handler, "scouting?opt=" + s_scoutOpt);
                         try
                         {
-                            Task task2 = Task.Run(() => ProcessScoutReports(handler));
-                            Task.WaitAll(task2);
+                            Task.WaitAll(Task.Run(() => ProcessScoutReports(handler)));
                         }
                         catch (Exception e)
                         {
@@ -711,17 +709,12 @@ namespace Report_Tool
                 ReportUtility.SetReportVillages(res, from, to);
                 ReportUtility.SetReportAlliances(res, from, to);
                 // Every key in responses comes from s_transferReports, so Find is expected to
-                // locate a report. The as cast then keeps sender and receiver assignment limited
-                // to TransferReport instances.
-                Report r = s_transferReports.Find((ff) => ff.URL == res.Key);
-                r.CreatedOn = ReportUtility.GetReportTime(res);
-                r.ResourcesInvolved = ReportUtility.GetResourcesInvolved(res);
-                TransferReport report = r as TransferReport;
-                if (report != null)
-                {
-                    report.Sender = from;
-                    report.Receiver = to;
-                }
+                // locate a report.
+                TransferReport report = s_transferReports.Find(r => r.URL == res.Key);
+                report.CreatedOn = ReportUtility.GetReportTime(res);
+                report.ResourcesInvolved = ReportUtility.GetResourcesInvolved(res);
+                report.Sender = from;
+                report.Receiver = to;
             }
         }
 
@@ -870,18 +863,14 @@ namespace Report_Tool
 
             foreach (KeyValuePair<string, string> res in responses)
             {
-                Report r = s_troopReports.Find((ff) => ff.URL == res.Key);
-                r.CreatedOn = ReportUtility.GetReportTime(res);
-                r.ResourcesInvolved = ReportUtility.GetResourcesScouted(res);
-                TroopReport report = r as TroopReport;
-                if (report != null)
-                {
-                    // The Set calls are nested so each one receives the result of the previous:
-                    // players first, then alliances, then villages, then troops.
-                    report = ReportUtility.SetTroopsInvolved(ReportUtility.SetAllVillagesInvolved(
-                        ReportUtility.SetAlliancesInvolved(
-                            ReportUtility.SetPlayersInvolved(report, res), res), res), res);
-                }
+                TroopReport report = s_troopReports.Find(r => r.URL == res.Key);
+                report.CreatedOn = ReportUtility.GetReportTime(res);
+                report.ResourcesInvolved = ReportUtility.GetResourcesScouted(res);
+                // The Set calls are nested so each one receives the result of the previous:
+                // players first, then alliances, then villages, then troops.
+                ReportUtility.SetTroopsInvolved(ReportUtility.SetAllVillagesInvolved(
+                    ReportUtility.SetAlliancesInvolved(
+                        ReportUtility.SetPlayersInvolved(report, res), res), res), res);
             }
         }
 
