@@ -608,10 +608,8 @@ namespace Report_Tool
                         }
                     }
                 });
-                // Returns when either all downloads finish or the user cancels, whichever comes
-                // first. After a cancel it also waits for the stopped requests to end, so that
+                // Returns when all downloads have finished or, after a cancel, stopped, so that
                 // taskDict is read only once main no longer writes to it.
-                await Task.WhenAny(main, cancel);
                 await Task.WhenAny(main);
 
                 HandleAbort(cancel, cancelTheCancel, aborted, "/report/other");
@@ -695,7 +693,6 @@ namespace Report_Tool
                 }, handler.TokenSource.Token);
                 // After a cancel, waits for the request under way to end before aborted and
                 // responses are read.
-                await Task.WhenAny(sync, cancel);
                 await Task.WhenAny(sync);
 
                 HandleAbort(cancel, cancelTheCancel, aborted, "/report/other");
@@ -785,7 +782,6 @@ namespace Report_Tool
                         }
                     }
                 });
-                await Task.WhenAny(main, cancel);
                 await Task.WhenAny(main);
 
                 HandleAbort(cancel, cancelTheCancel, aborted, "/report/scouting");
@@ -855,7 +851,6 @@ namespace Report_Tool
                         Console.WriteLine();
                     }
                 }, handler.TokenSource.Token);
-                await Task.WhenAny(sync, cancel);
                 await Task.WhenAny(sync);
 
                 HandleAbort(cancel, cancelTheCancel, aborted, "/report/scouting");
